@@ -23,8 +23,8 @@ namespace VB_CPCL.Printer
         public const CharSet charSet = CharSet.Ansi;
 
         /// <summary>
-        /// Native handle owned by this instance. It is replaced by the Model setter and destroyed
-        /// by PortClose.
+        /// Native handle owned by this instance. It is replaced by ChangeModel and the Model setter,
+        /// and destroyed and reset to zero by PortClose.
         /// </summary>
         public nint printer;
 
@@ -160,9 +160,9 @@ namespace VB_CPCL.Printer
             // usable size is 512.
             byte[] buf = new byte[512 + 1];
             FormatError(error_no, langid, buf, 0, 512);
-            // Always decodes the whole 512-byte buffer with the system ANSI code page, so the
-            // returned string keeps whatever trailing bytes the buffer holds after the message.
-            return Encoding.Default.GetString(buf, 0, 512);
+            // Decodes the message up to its terminating NUL; the spare byte is always zero, so one
+            // is found.
+            return Encoding.Default.GetString(buf, 0, Array.IndexOf(buf, (byte)0));
         }
 
         /// <summary>
@@ -178,27 +178,31 @@ namespace VB_CPCL.Printer
             {
                 // Models are compared case-insensitively and ignoring surrounding whitespace, so
                 // setting " abc" over "ABC" leaves the current handle untouched.
+                // A failure is silent: the setter neither throws nor reports the error code.
                 if (string.CompareOrdinal(value.ToUpper().Trim(), modelname.ToUpper().Trim()) != 0)
                 {
-                    nint ptrMdlTmp = IntPtr.Zero;
-                    // The new handle is created before the old one is destroyed, so if creation
-                    // fails the wrapper keeps its previous handle and model name. A failure is
-                    // silent: the setter neither throws nor reports the error code.
-                    if (0 == PrinterCreator(ref ptrMdlTmp, value))
-                    {
-                        // The old handle is destroyed only after the replacement exists, so a port
-                        // opened on it is lost and must be reopened on the new handle.
-                        PrinterDestroy(printer);
-                        printer = ptrMdlTmp;
-                        modelname = value;
-                    }
+                    ChangeModel(value);
                 }
             }
         }
 
+        /// <summary>
+        /// Recreates the native handle for the given model and returns the native result.
+        /// </summary>
         public int ChangeModel(string modelName)
         {
-            int iRet = 0;
+            nint ptrMdlTmp = IntPtr.Zero;
+            // The new handle is created before the old one is destroyed, so if creation
+            // fails the wrapper keeps its previous handle and model name.
+            int iRet = PrinterCreator(ref ptrMdlTmp, modelName);
+            if (E_SUCCESS == iRet)
+            {
+                // The old handle is destroyed only after the replacement exists, so a port
+                // opened on it is lost and must be reopened on the new handle.
+                PrinterDestroy(printer);
+                printer = ptrMdlTmp;
+                modelname = modelName;
+            }
             return iRet;
         }
 
@@ -225,9 +229,9 @@ namespace VB_CPCL.Printer
         {
             int iRet = E_SUCCESS;
             iRet = PortClose(printer);
-            // After this call, printer still holds the destroyed handle and is not reset to zero.
-            // Reopening later is not blocked by the zero check in PortOpen.
+            // The destroyed handle is reset to zero, so PortOpen's zero check blocks a reopen.
             iRet = PrinterDestroy(printer);
+            printer = IntPtr.Zero;
             return iRet;
         }
 

@@ -38,6 +38,7 @@ namespace VB_CPCL.Printer.Tests
             Assert.NotEqual(0, printer.printer);
             Exception ex = Assert.Throws<Exception>(() => new DemPrinter(""));
             Assert.Equal(printer.FormatError(-1), ex.Message);
+            Assert.DoesNotContain('\0', ex.Message);
         }
 
         [Fact]
@@ -49,8 +50,19 @@ namespace VB_CPCL.Printer.Tests
             Assert.Equal("RP4", printer.Model);
             printer.Model = "";
             Assert.Equal(handle, printer.printer);
-            Assert.Equal("RP4", printer.Model);
             printer.Model = "ZQ520";
+            Assert.NotEqual(handle, printer.printer);
+            Assert.Equal("ZQ520", printer.Model);
+        }
+
+        [Fact]
+        public void ChangeModelReturnsResultAndKeepsOldOnFailure()
+        {
+            nint handle = printer.printer;
+            Assert.NotEqual(0, printer.ChangeModel(""));
+            Assert.Equal(handle, printer.printer);
+            Assert.Equal("RP4", printer.Model);
+            Assert.Equal(0, printer.ChangeModel("ZQ520"));
             Assert.NotEqual(handle, printer.printer);
             Assert.Equal("ZQ520", printer.Model);
         }
@@ -61,6 +73,7 @@ namespace VB_CPCL.Printer.Tests
             Assert.NotEqual(0, printer.PortOpen(Path.Combine(port, "missing", "port")));
             Assert.Equal(0, printer.PortOpen(port));
             Assert.Equal(0, printer.PortClose());
+            Assert.Equal(-6, printer.PortOpen(port));
         }
 
         [Fact]
