@@ -35,15 +35,14 @@ typedef struct
     size_t length;
 } Printer;
 
-static const char *pick(const char *const *names, int count, int index)
+/* The name at index in a table, NULL when the index is outside it. */
+#define PICK(names, index) pick(names, sizeof(names) / sizeof(*(names)), index)
+/* The command for a rotation in degrees, NULL when the rotation is not one of the table's. */
+#define ROTATED(commands, rotate) ((rotate) % 90 == 0 ? PICK(commands, (rotate) / 90) : NULL)
+
+static const char *pick(const char *const *names, long count, long index)
 {
     return index >= 0 && index < count ? names[index] : NULL;
-}
-
-/* The command for a rotation in degrees, NULL when the rotation is not one of the table's. */
-static const char *rotated(const char *const *commands, int count, int rotate)
-{
-    return rotate % 90 == 0 ? pick(commands, count, rotate / 90) : NULL;
 }
 
 static void discard(Printer *p)
@@ -83,7 +82,7 @@ static int add(Printer *p, int valid, const char *format, ...)
 
 int FormatError(int error_no, int langid, char *buf, int pos, int bufSize)
 {
-    const char *message = error_no > -7 ? pick(messages, 7, -error_no) : NULL;
+    const char *message = error_no <= 0 ? PICK(messages, -(long)error_no) : NULL;
     if (buf == NULL || pos < 0 || bufSize <= 0)
     {
         return E_INVALID_PARAMETER;
@@ -171,20 +170,20 @@ int CPCL_AddLabel(Printer *p, int offset, int height, int qty)
 
 int CPCL_SetAlign(Printer *p, int align)
 {
-    const char *command = pick(aligns, 3, align);
+    const char *command = PICK(aligns, align);
     return add(p, command != NULL, "%s\r\n", command);
 }
 
 int CPCL_AddText(Printer *p, int rotate, int fontType, int fontSize, int xPos, int yPos, const char *data)
 {
-    const char *command = rotated(text_commands, 4, rotate);
+    const char *command = ROTATED(text_commands, rotate);
     return add(p, command && data, "%s %d %d %d %d %s\r\n", command, fontType, fontSize, xPos, yPos, data);
 }
 
 int CPCL_AddBarCode(Printer *p, int rotate, int type, int width, int ratio, int height, int xpos, int ypos, const char *data)
 {
-    const char *command = rotated(barcode_commands, 2, rotate);
-    const char *name = pick(barcode_types, 8, type);
+    const char *command = ROTATED(barcode_commands, rotate);
+    const char *name = PICK(barcode_types, type);
     return add(p, command && name && data, "%s %s %d %d %d %d %d %s\r\n", command, name, width, ratio, height, xpos, ypos, data);
 }
 
@@ -199,14 +198,14 @@ int CPCL_AddBarCodeText(Printer *p, int enable, int fontType, int fontSize, int 
 
 int CPCL_AddQRCode(Printer *p, int rotate, int xpos, int ypos, int model, int unitwidth, int ecclevel, const char *data)
 {
-    const char *command = rotated(barcode_commands, 2, rotate);
-    const char *level = pick(qr_levels, 4, ecclevel);
+    const char *command = ROTATED(barcode_commands, rotate);
+    const char *level = PICK(qr_levels, ecclevel);
     return add(p, command && level && data, "%s QR %d %d M %d U %d\r\n%sA,%s\r\nENDQR\r\n", command, xpos, ypos, model, unitwidth, level, data);
 }
 
 int CPCL_AddPDF417(Printer *p, int rotate, int xpos, int ypos, int xdots, int ydots, int columns, int rows, int ecclevel, const char *data)
 {
-    const char *command = rotated(barcode_commands, 2, rotate);
+    const char *command = ROTATED(barcode_commands, rotate);
     return add(p, command && data, "%s PDF-417 %d %d XD %d YD %d C %d S %d\r\n%s\r\nENDPDF\r\n", command, xpos, ypos, xdots, ydots, columns, ecclevel, data);
 }
 
@@ -240,7 +239,7 @@ int CPCL_AddImageData(Printer *p, int rotate, int widthBytes, int height, int xp
 int CPCL_AddImage(Printer *p, int rotate, int xpos, int ypos, const char *imagepath)
 {
     FILE *file = p != NULL && imagepath != NULL ? fopen(imagepath, "rb") : NULL;
-    int width = 0, height = 0, result = E_IMAGE_FILE;
+    int width = 0, height = 0, widthBytes, result = E_IMAGE_FILE;
     unsigned char *data;
     if (file == NULL)
     {
@@ -248,10 +247,11 @@ int CPCL_AddImage(Printer *p, int rotate, int xpos, int ypos, const char *imagep
     }
     if (fscanf(file, "P4 %d %d", &width, &height) == 2 && isspace(fgetc(file)) && width > 0 && height > 0)
     {
-        data = malloc((size_t)(width + 7) / 8 * height);
-        if (fread(data, (width + 7) / 8, height, file) == (size_t)height)
+        widthBytes = (width + 7) / 8;
+        data = malloc((size_t)widthBytes * height);
+        if (fread(data, widthBytes, height, file) == (size_t)height)
         {
-            result = CPCL_AddImageData(p, rotate, (width + 7) / 8, height, xpos, ypos, data);
+            result = CPCL_AddImageData(p, rotate, widthBytes, height, xpos, ypos, data);
         }
         free(data);
     }
