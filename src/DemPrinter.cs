@@ -166,7 +166,8 @@ namespace VB_CPCL.Printer
         }
 
         /// <summary>
-        /// Changing the model recreates the native handle. An unchanged model is a no-op.
+        /// Changing the model recreates the native handle. An unchanged model is a no-op; a model
+        /// the library rejects throws like the constructor.
         /// </summary>
         public string Model
         {
@@ -178,10 +179,14 @@ namespace VB_CPCL.Printer
             {
                 // Models are compared case-insensitively and ignoring surrounding whitespace, so
                 // setting " abc" over "ABC" leaves the current handle untouched.
-                // A failure is silent: the setter neither throws nor reports the error code.
+                // A failure keeps the old model and throws with the library's formatted message.
                 if (string.CompareOrdinal(value.ToUpper().Trim(), modelname.ToUpper().Trim()) != 0)
                 {
-                    ChangeModel(value);
+                    int iRet = ChangeModel(value);
+                    if (E_SUCCESS != iRet)
+                    {
+                        throw new Exception(FormatError(iRet));
+                    }
                 }
             }
         }

@@ -48,7 +48,7 @@ namespace VB_CPCL.Printer.Tests
             printer.Model = " rp4 ";
             Assert.Equal(handle, printer.printer);
             Assert.Equal("RP4", printer.Model);
-            printer.Model = "";
+            Assert.Throws<Exception>(() => printer.Model = "");
             Assert.Equal(handle, printer.printer);
             printer.Model = "ZQ520";
             Assert.NotEqual(handle, printer.printer);
@@ -74,6 +74,7 @@ namespace VB_CPCL.Printer.Tests
             Assert.Equal(0, printer.PortOpen(port));
             Assert.Equal(0, printer.PortClose());
             Assert.Equal(-6, printer.PortOpen(port));
+            Assert.Equal(-6, printer.PortClose());
         }
 
         [Fact]
