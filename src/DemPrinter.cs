@@ -196,16 +196,16 @@ namespace VB_CPCL.Printer
         /// </summary>
         public int ChangeModel(string modelName)
         {
-            nint ptrMdlTmp = IntPtr.Zero;
+            nint newPrinter = IntPtr.Zero;
             // The new handle is created before the old one is destroyed, so if creation
             // fails the wrapper keeps its previous handle and model name.
-            int iRet = PrinterCreator(ref ptrMdlTmp, modelName);
+            int iRet = PrinterCreator(ref newPrinter, modelName);
             if (E_SUCCESS == iRet)
             {
                 // The old handle is destroyed only after the replacement exists, so a port
                 // opened on it is lost and must be reopened on the new handle.
                 PrinterDestroy(printer);
-                printer = ptrMdlTmp;
+                printer = newPrinter;
                 modelname = modelName;
             }
             return iRet;
