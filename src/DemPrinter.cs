@@ -137,9 +137,8 @@ namespace VB_CPCL.Printer
         {
             // The constructor throws rather than returning a code, so a DemPrinter object that
             // exists always started with a handle from PrinterCreator.
-            int result = E_SUCCESS;
             printer = IntPtr.Zero;
-            result = PrinterCreator(ref printer, model);
+            int result = PrinterCreator(ref printer, model);
             if (E_SUCCESS != result)
             {
                 string strError = FormatError(result);
@@ -232,10 +231,9 @@ namespace VB_CPCL.Printer
         /// </summary>
         public int PortClose()
         {
-            int iRet = E_SUCCESS;
-            iRet = PortClose(printer);
+            PortClose(printer);
             // The destroyed handle is reset to zero, so PortOpen's zero check blocks a reopen.
-            iRet = PrinterDestroy(printer);
+            int iRet = PrinterDestroy(printer);
             printer = IntPtr.Zero;
             return iRet;
         }
